@@ -32,6 +32,8 @@ internal static class NativeOpen {
         public uint Flags;
     }
 
+    private const uint ChooseApp = 0x00000004;
+
     [DllImport("shell32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool ShellExecuteEx(ref ShellInfo info);
 
@@ -68,7 +70,6 @@ internal static class NativeOpen {
             // The shell calls need OLE on this STA thread.
             Application.OleRequired();
             if (args.Length >= 2 && args[1] == "--choose") {
-                const uint ChooseApp = 0x00000004;
                 var open = new OpenInfo { File = args[0], Flags = ChooseApp };
                 int result = SHOpenWithDialog(IntPtr.Zero, ref open);
                 // 0x800704C7 is the HRESULT form of a cancelled operation; the user closing the
@@ -103,7 +104,7 @@ internal static class NativeOpen {
                 Console.Error.WriteLine("系统暂时无法打开文件夹。");
                 return 4;
             }
-            var choose = new OpenInfo { File = args[0], Flags = 0x00000004 };
+            var choose = new OpenInfo { File = args[0], Flags = ChooseApp };
             int chosen = SHOpenWithDialog(IntPtr.Zero, ref choose);
             if (chosen == unchecked((int)0x800704C7)) return 2;
             if (chosen < 0) {
