@@ -90,8 +90,7 @@ internal static class NativeOpen {
                 File = args[0],
                 Show = 1
             };
-            bool started = ShellExecuteEx(ref first);
-            if (started) {
+            if (ShellExecuteEx(ref first)) {
                 // A handle is only set when a new process was started, so it can be zero even on
                 // success.
                 if (first.Process != IntPtr.Zero) CloseHandle(first.Process);
